@@ -19,9 +19,9 @@ namespace ZenriLio.Core
         // ── OTLP (Axiom) ──────────────────────────────────────────────────
 
         /// <summary>OTLP traces endpoint.</summary>
-        public const string OtlpTracesEndpoint = "https://api.axiom.co/v1/traces";
+        public const string AxiomTracesEndpoint = "https://api.axiom.co/v1/traces";
         /// <summary>OTLP logs endpoint.</summary>
-        public const string OtlpLogsEndpoint = "https://api.axiom.co/v1/logs";
+        public const string AxiomLogsEndpoint = "https://api.axiom.co/v1/logs";
         /// <summary>
         /// Axiom ingest token.
         /// </summary>
@@ -55,7 +55,7 @@ namespace ZenriLio.Core
             {
                 string baseUrl;
 
-                baseUrl = "https://app.example";
+                baseUrl = System.Environment.GetEnvironmentVariable("ZENRILIO_WEBVIEW_BASE_URL") ?? "https://app.example";
 
                 return baseUrl;
             }
@@ -67,7 +67,7 @@ namespace ZenriLio.Core
             {
                 string baseUrl;
 
-                baseUrl = "https://app-server.example";
+                baseUrl = System.Environment.GetEnvironmentVariable("ZENRILIO_API_BASE_URL") ?? "https://app-server.example";
 
                 return baseUrl;
             }

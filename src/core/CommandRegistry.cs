@@ -1,5 +1,4 @@
 using ZenriLio.Commands;
-using ZenriLio.Tool;
 using Rhino;
 using Eto.Forms;
 

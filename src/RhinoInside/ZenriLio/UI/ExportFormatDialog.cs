@@ -20,7 +20,7 @@ public sealed class ExportFormatDialog : Dialog<ExportFormat?>
 
         var createButton = new Button((_, _) =>
         {
-            Close(splittableRadio.Checked == true ? ExportFormat.Splittable : ExportFormat.ReferenceOnly);
+            Close(splittableRadio.Checked == true ? ExportFormat.Dat : ExportFormat.Glb);
         })
         {
             Text = "Create",

@@ -10,7 +10,7 @@ internal sealed class StatusBarProgress : IProgress<int>, IDisposable
     private readonly bool _show;
     private int _processed;
 
-    public StatusBarProgress(int total, string label, bool show)
+    public StatusBarProgress(int total, string label, bool show = true)
     {
         _show = show;
         if (show)

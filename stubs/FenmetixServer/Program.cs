@@ -1,0 +1,2 @@
+// Stand-in for the Fenmetix API, web app and upload bucket: entry point.
+FenmetixServer.StandInServer.Create(args).Run();
