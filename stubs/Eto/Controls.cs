@@ -46,22 +46,23 @@ public class Label : TextControl
     public VerticalAlignment VerticalAlignment { get; set; }
 }
 
-public class Button : TextControl
+// What Button and LinkButton share: a Click raised when clicked.
+public abstract class ClickableControl : TextControl
 {
-    public Button() { }
-
-    public Button(EventHandler<EventArgs> click) => Click += click;
-
     public event EventHandler<EventArgs>? Click;
 
     public void PerformClick() => Click?.Invoke(this, EventArgs.Empty);
 }
 
-public class LinkButton : TextControl
+public class Button : ClickableControl
 {
-    public event EventHandler<EventArgs>? Click;
+    public Button() { }
 
-    public void PerformClick() => Click?.Invoke(this, EventArgs.Empty);
+    public Button(EventHandler<EventArgs> click) => Click += click;
+}
+
+public class LinkButton : ClickableControl
+{
 }
 
 public class RadioButton : TextControl
@@ -291,14 +292,11 @@ public abstract class Dialog : Window
             return true;
         }
         var hit = Children.OfType<TextControl>().FirstOrDefault(c =>
-            c is Button or LinkButton or RadioButton && string.Equals(c.Text.Trim(), text, StringComparison.OrdinalIgnoreCase));
+            c is ClickableControl or RadioButton && string.Equals(c.Text.Trim(), text, StringComparison.OrdinalIgnoreCase));
         switch (hit)
         {
-            case Button b:
-                b.PerformClick();
-                return true;
-            case LinkButton l:
-                l.PerformClick();
+            case ClickableControl c:
+                c.PerformClick();
                 return true;
             case RadioButton r:
                 r.Checked = true;

@@ -92,23 +92,14 @@ public static class Panels
     {
         var controls = Shown.Select(p => p.PageControl).Concat(Registered.Where(r => IsOpen(r.Id)).Select(r => Instance(doc, r)))
             .OfType<Container>().SelectMany(c => c.Children).ToList();
-        static bool Clickable(Control c) => c is Button or LinkButton;
-        var named = controls.Where(Clickable).Select(c => (Name: ((TextControl)c).Text, Control: c)).Concat(
+        var named = controls.OfType<ClickableControl>().Select(c => (Name: c.Text, Control: c)).Concat(
             from row in controls.OfType<StackLayout>()
             where row.Orientation == Orientation.Horizontal
-            from c in row.Children.Where(Clickable)
-            select (Name: string.Join(" ", row.Children.OfType<Label>().Select(l => l.Text).Append(((TextControl)c).Text)), Control: c));
+            from c in row.Children.OfType<ClickableControl>()
+            select (Name: string.Join(" ", row.Children.OfType<Label>().Select(l => l.Text).Append(c.Text)), Control: c));
         var hit = named.FirstOrDefault(n => n.Name.Trim().Equals(text, StringComparison.OrdinalIgnoreCase)).Control;
-        switch (hit)
-        {
-            case Button b:
-                b.PerformClick();
-                return true;
-            case LinkButton l:
-                l.PerformClick();
-                return true;
-        }
-        return false;
+        hit?.PerformClick();
+        return hit != null;
     }
 
     // Shows the pages that want the active document's selection, and updates them with it.
