@@ -150,6 +150,18 @@ public class WebView : Control
         return true;
         """;
 
+    // The text of the visible page elements, a line each: text nodes, and the values of inputs.
+    private const string VisibleTextScript = """
+        const lines = [];
+        const walker = document.createTreeWalker(document.body, NodeFilter.SHOW_ELEMENT | NodeFilter.SHOW_TEXT);
+        for (let n; (n = walker.nextNode());) {
+            const el = n.nodeType == Node.TEXT_NODE ? n.parentElement : n;
+            const text = (n.nodeType == Node.TEXT_NODE ? n.textContent : el.tagName == 'INPUT' ? el.value : '').trim();
+            if (text && el.getClientRects().length) lines.push(text);
+        }
+        return lines.join('\n');
+        """;
+
     private IPage? _page;
 
     private IPage Page => _page ??= Application.Instance.Browser.NewPageAsync().GetAwaiter().GetResult();
@@ -185,6 +197,21 @@ public class WebView : Control
         catch (PuppeteerException)
         {
             return false;
+        }
+    }
+
+    // Completes once the page has made no requests for a while, so that what a click started has shown.
+    internal Task Settled() => Page.WaitForNetworkIdleAsync(new WaitForNetworkIdleOptions { IdleTime = 300 });
+
+    internal string VisibleText(string indent)
+    {
+        try
+        {
+            return string.Concat((ExecuteScript(VisibleTextScript) ?? "").Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(line => $"{indent}{line}{Environment.NewLine}"));
+        }
+        catch (PuppeteerException)
+        {
+            return "";
         }
     }
 

@@ -1,4 +1,5 @@
 // Stand-in for Eto.Forms controls, layouts and dialogs: nothing is drawn; the UI is kept as objects that a text host and tests can walk and operate.
+using System.Text;
 using Eto.Drawing;
 
 namespace Eto.Forms;
@@ -204,6 +205,37 @@ public class StackLayout : Container
     public override IEnumerable<Control> Controls => Items.Select(i => i?.Control).OfType<Control>();
 }
 
+// The text a text host prints for controls, indented: a row of controls on one line, labels as their text,
+// buttons as [Text], links as <Text>, radios as ( ) Text / (o) Text.
+public static class TextView
+{
+    public static void Render(Control control, string indent, StringBuilder text)
+    {
+        switch (control)
+        {
+            case StackLayout { Orientation: Orientation.Horizontal } row:
+                var items = row.Children.Select(Text).OfType<string>().ToList();
+                if (items.Count > 0) text.Append(indent).AppendLine(string.Join("  ", items));
+                break;
+            case Container container:
+                foreach (var child in container.Controls) Render(child, container is Scrollable ? indent + "  " : indent, text);
+                break;
+            default:
+                if (Text(control) is { } line) text.Append(indent).AppendLine(line);
+                break;
+        }
+    }
+
+    private static string? Text(Control control) => control switch
+    {
+        RadioButton r => $"({(r.Checked ? "o" : " ")}) {r.Text}",
+        LinkButton l => $"<{l.Text}>",
+        Button b => $"[{b.Text}]",
+        Label { Text.Length: > 0 } l => l.Text,
+        _ => null,
+    };
+}
+
 public class Window : Panel
 {
     public string Title { get; set; } = "";
@@ -227,6 +259,10 @@ public class Form : Window
 public abstract class Dialog : Window
 {
     private const long WaitLimitMs = 60_000;
+    // How long a typed line waits for a page element showing its text.
+    private const long ChoiceWaitMs = 5_000;
+
+    private Task? _pageSettled;
 
     public Button? AbortButton { get; set; }
     public Button? DefaultButton { get; set; }
@@ -240,12 +276,27 @@ public abstract class Dialog : Window
         try
         {
             OnShown();
+            var view = new StringBuilder().AppendLine($"{Title} dialog:");
+            TextView.Render(this, "  ", view);
+            Console.Out.Write(view);
             var web = Children.OfType<WebView>().FirstOrDefault();
+            _pageSettled = web?.Settled();
             var since = Environment.TickCount64;
             while (!IsClosed)
             {
                 app.RunIteration();
                 if (IsClosed) break;
+                // The page's text is printed once it has settled, before the next line is taken.
+                if (_pageSettled is { IsCompleted: false })
+                {
+                    Thread.Sleep(10);
+                    continue;
+                }
+                if (_pageSettled != null)
+                {
+                    Console.Out.Write(web!.VisibleText("  "));
+                    _pageSettled = null;
+                }
                 var ended = app.InputEnded;
                 if (pending == null && app.TryTakeLine(out var line))
                 {
@@ -266,10 +317,13 @@ public abstract class Dialog : Window
                 {
                     Close();
                 }
+                else if (pending != null && Environment.TickCount64 - since > ChoiceWaitMs)
+                {
+                    Console.Out.WriteLine($"Unknown choice: {pending}");
+                    pending = null;
+                }
                 else if (Environment.TickCount64 - since > WaitLimitMs)
                 {
-                    if (pending != null) Console.Out.WriteLine($"Unknown choice: {pending}");
-                    pending = null;
                     Close();
                 }
                 Thread.Sleep(10);
@@ -308,7 +362,12 @@ public abstract class Dialog : Window
             if (!IsClosed) AbortButton?.PerformClick();
             return true;
         }
-        if (web != null) return web.ClickText(text);
+        if (web != null)
+        {
+            if (!web.ClickText(text)) return false;
+            _pageSettled = web.Settled();
+            return true;
+        }
         Console.Out.WriteLine($"Unknown choice: {line}");
         return true;
     }

@@ -68,20 +68,19 @@ public static class Panels
     public static T? GetPanel<T>(RhinoDoc doc) where T : class =>
         Registered.Find(r => r.Type == typeof(T)) is { } panel ? (T)Instance(doc, panel) : null;
 
-    // The shown panels of the document and, while objects are selected, the shown properties pages, as indented text,
-    // a row of controls on one line: labels as their text, buttons as [Text], links as <Text>, radios as ( ) Text / (o) Text.
+    // The shown panels of the document and, while objects are selected, the shown properties pages, as indented text.
     public static string Describe(RhinoDoc doc)
     {
         var text = new StringBuilder();
         foreach (var panel in Registered.Where(r => IsOpen(r.Id)))
         {
             text.AppendLine($"{panel.Caption} panel:");
-            Render((Control)Instance(doc, panel), "  ", text);
+            TextView.Render((Control)Instance(doc, panel), "  ", text);
         }
         foreach (var page in Shown)
         {
             text.AppendLine($"{page.EnglishPageTitle} properties page:");
-            Render((Control)page.PageControl, "  ", text);
+            TextView.Render((Control)page.PageControl, "  ", text);
         }
         return text.ToString();
     }
@@ -128,32 +127,6 @@ public static class Panels
         if (IsOpen(panel.Id)) (instance as IPanel)?.PanelShown(doc.RuntimeSerialNumber, ShowPanelReason.Show);
         return instance;
     }
-
-    private static void Render(Control control, string indent, StringBuilder text)
-    {
-        switch (control)
-        {
-            case StackLayout { Orientation: Orientation.Horizontal } row:
-                var items = row.Children.Select(Text).OfType<string>().ToList();
-                if (items.Count > 0) text.Append(indent).AppendLine(string.Join("  ", items));
-                break;
-            case Container container:
-                foreach (var child in container.Controls) Render(child, container is Scrollable ? indent + "  " : indent, text);
-                break;
-            default:
-                if (Text(control) is { } line) text.Append(indent).AppendLine(line);
-                break;
-        }
-    }
-
-    private static string? Text(Control control) => control switch
-    {
-        RadioButton r => $"({(r.Checked ? "o" : " ")}) {r.Text}",
-        LinkButton l => $"<{l.Text}>",
-        Button b => $"[{b.Text}]",
-        Label { Text.Length: > 0 } l => l.Text,
-        _ => null,
-    };
 }
 
 public abstract class ObjectPropertiesPage
