@@ -188,30 +188,25 @@ public class WebView : Control
             $"(() => {{ const r = (function() {{\n{script}\n}})(); return r == null ? null : typeof r == 'string' ? r : JSON.stringify(r); }})()")
             .GetAwaiter().GetResult();
 
-    internal bool ClickText(string text)
-    {
-        try
-        {
-            return ExecuteScript($"const text = {JsonSerializer.Serialize(text)};\n{ClickTextScript}") == "true";
-        }
-        catch (PuppeteerException)
-        {
-            return false;
-        }
-    }
+    internal bool ClickText(string text) =>
+        TryExecuteScript($"const text = {JsonSerializer.Serialize(text)};\n{ClickTextScript}") == "true";
 
     // Completes once the page has made no requests for a while, so that what a click started has shown.
     internal Task Settled() => Page.WaitForNetworkIdleAsync(new WaitForNetworkIdleOptions { IdleTime = 300 });
 
-    internal string VisibleText(string indent)
+    internal string VisibleText(string indent) =>
+        string.Concat((TryExecuteScript(VisibleTextScript) ?? "").Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(line => $"{indent}{line}{Environment.NewLine}"));
+
+    // As ExecuteScript, but null while the page cannot run scripts (e.g. during a navigation).
+    private string? TryExecuteScript(string script)
     {
         try
         {
-            return string.Concat((ExecuteScript(VisibleTextScript) ?? "").Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(line => $"{indent}{line}{Environment.NewLine}"));
+            return ExecuteScript(script);
         }
         catch (PuppeteerException)
         {
-            return "";
+            return null;
         }
     }
 

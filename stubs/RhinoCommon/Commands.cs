@@ -70,9 +70,10 @@ internal static class BuiltInCommands
             var names = "";
             var rc = RhinoGet.GetString("Object names to select", false, ref names);
             if (rc != Result.Success) return rc;
-            foreach (var name in names.Split(' ', StringSplitOptions.RemoveEmptyEntries).Where(n => !doc.Objects.FindByName(n).Any()))
+            var list = names.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            foreach (var name in list.Where(n => !doc.Objects.FindByName(n).Any()))
                 RhinoApp.WriteLine($"Unknown object name: {name}");
-            return Select(doc, names.Split(' ', StringSplitOptions.RemoveEmptyEntries).SelectMany(doc.Objects.FindByName));
+            return Select(doc, list.SelectMany(doc.Objects.FindByName));
         }),
     ];
 
