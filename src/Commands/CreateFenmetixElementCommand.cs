@@ -168,7 +168,7 @@ namespace ZenriLio.Commands
                 return ExportFormat.Dat;
             }
 
-            var dialog = new ExportFormatDialog();
+            using var dialog = new ExportFormatDialog();
             
             return dialog.ShowModal(RhinoEtoApp.MainWindow);
         }

@@ -58,7 +58,11 @@ public class GlbMeshBuilder
 
       // ConvertGeometryToMesh returns the mesh transformed into world coords
       var m = MeshConverter.ConvertGeometryToMesh(_doc, obj.Geometry, meshingParameters);
-      if (m == null || !m.IsValid) continue;
+      if (m == null || !m.IsValid)
+      {
+        m?.Dispose();
+        continue;
+      }
 
       if (m.Normals.Count == 0)
         m.Normals.ComputeNormals();

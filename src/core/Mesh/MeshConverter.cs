@@ -103,6 +103,7 @@ public static class MeshConverter
           if (blockMesh != null)
           {
             mesh.Append(blockMesh);
+            blockMesh.Dispose();
           }
         }
         // Apply block instance transform
@@ -118,7 +119,11 @@ public static class MeshConverter
         break;
     }
 
-    if (mesh is null or { Vertices.Count: 0 } or { Faces.Count: 0 }) return null;
+    if (mesh is null or { Vertices.Count: 0 } or { Faces.Count: 0 })
+    {
+      mesh?.Dispose();
+      return null;
+    }
 
     return mesh;
   }
@@ -158,7 +163,10 @@ public static class MeshConverter
       case Surface surface:
         var surfaceBrep = surface.ToBrep();
         if (surfaceBrep is not null)
+        {
           MeshBrepFaces(surfaceBrep, meshingParameters, faceMeshes);
+          surfaceBrep.Dispose();
+        }
         break;
 
       case InstanceReferenceGeometry blockRef:

@@ -111,9 +111,11 @@ namespace ZenriLio.Commands
                                 ? MeshExportUtility.ExportAsDat(doc, new[] { objRef })
                                 : MeshExportUtility.ExportAsGlb(doc, new[] { objRef });
                         }
-                        catch (Exception)
+                        catch (Exception ex)
                         {
                             skipped++;
+                            ConsoleLog.Warning($"Skipping object: {ex.Message}");
+                            Telemetry.CaptureSentryException(ex, "export_mesh");
                             progress.Report(0);
                             continue;
                         }
@@ -276,7 +278,7 @@ namespace ZenriLio.Commands
                 return ExportFormat.Dat;
             }
 
-            var result = new ExportFormatDialog();
+            using var result = new ExportFormatDialog();
             return result.ShowModal(RhinoEtoApp.MainWindow);
         }
     }
