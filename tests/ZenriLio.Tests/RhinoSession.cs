@@ -61,6 +61,8 @@ public sealed class RhinoSession : IDisposable
     {
         var start = History.Length;
         RhinoApp.SendKeystrokes(string.Join("\n", lines), true);
+        // Rhino runs typed lines on the thread that loaded the plug-in; xUnit may run a test on another one.
+        RhinoApp.ProcessInput();
         return History[start..];
     }
 
