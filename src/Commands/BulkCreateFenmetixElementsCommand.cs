@@ -43,7 +43,7 @@ namespace ZenriLio.Commands
 
             CommandResult getResult;
             ObjRef[]? objRefs;
-            using (var _selectPhase = Telemetry.Source.StartActivity("select_objects"))
+            using (var selectPhase = Telemetry.Source.StartActivity("select_objects"))
             {
                 getResult = RhinoGet.GetMultipleObjects(
                     "Select objects to create Fenmetix elements (one per object)",
@@ -51,7 +51,7 @@ namespace ZenriLio.Commands
                     ObjectType.AnyObject,
                     out objRefs
                 );
-                _selectPhase?.SetTag("fenmetix.selected_count", objRefs?.Length ?? 0);
+                selectPhase?.SetTag("fenmetix.selected_count", objRefs?.Length ?? 0);
             }
 
             if (getResult != CommandResult.Success)
@@ -64,10 +64,10 @@ namespace ZenriLio.Commands
             }
 
             ExportFormat? exportFormat;
-            using (var _formatPhase = Telemetry.Source.StartActivity("select_format"))
+            using (var formatPhase = Telemetry.Source.StartActivity("select_format"))
             {
                 exportFormat = GetExportFormat(mode);
-                _formatPhase?.SetTag("fenmetix.format", exportFormat?.ToString());
+                formatPhase?.SetTag("fenmetix.format", exportFormat?.ToString());
             }
 
             if (exportFormat == null)
@@ -94,11 +94,11 @@ namespace ZenriLio.Commands
                     objRefs.Length,
                     $"Exporting {objRefs.Length} object(s)"
                 ))
-                using (var _exportPhase = Telemetry.Source.StartActivity(
+                using (var exportPhase = Telemetry.Source.StartActivity(
                     "mesh.export_batch",
                     System.Diagnostics.ActivityKind.Internal))
                 {
-                    _exportPhase?.SetTag(
+                    exportPhase?.SetTag(
                         "fenmetix.mesh.object_count",
                         objRefs.Length
                     );
@@ -278,8 +278,8 @@ namespace ZenriLio.Commands
                 return ExportFormat.Dat;
             }
 
-            using var result = new ExportFormatDialog();
-            return result.ShowModal(RhinoEtoApp.MainWindow);
+            using var dialog = new ExportFormatDialog();
+            return dialog.ShowModal(RhinoEtoApp.MainWindow);
         }
     }
 }

@@ -40,11 +40,11 @@ namespace ZenriLio.Core
         private readonly string _v2PrepareBulkUrl;
 
         private const int BulkUploadMaxConcurrency = 4;
-        private FenmetixCore cy;
+        private FenmetixCore _core;
 
         public FenmetixHttpClient(FenmetixCore core)
         {
-            cy = core;
+            _core = core;
             _v1CreateUrl = EnvironmentConfig.ApiBaseUrl + "/api/rhino/createRhinoElement";
             _v2CommitUrl = EnvironmentConfig.ApiBaseUrl + "/api/rhino/v2/commit";
             _v2CommitBulkUrl = EnvironmentConfig.ApiBaseUrl + "/api/rhino/v2/commit-bulk";
@@ -83,9 +83,9 @@ namespace ZenriLio.Core
             using var request = new HttpRequestMessage(HttpMethod.Post, url);
             request.Content = multipartContent;
 
-            if (!string.IsNullOrEmpty(cy.Settings.UserToken))
+            if (!string.IsNullOrEmpty(_core.Settings.UserToken))
             {
-                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", cy.Settings.UserToken);
+                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _core.Settings.UserToken);
             }
 
             return await HttpClient.SendAsync(request);
@@ -105,9 +105,9 @@ namespace ZenriLio.Core
             using var request = new HttpRequestMessage(HttpMethod.Post, url);
             request.Content = new StringContent(json, Encoding.UTF8, "application/json");
 
-            if (!string.IsNullOrEmpty(cy.Settings.UserToken))
+            if (!string.IsNullOrEmpty(_core.Settings.UserToken))
             {
-                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", cy.Settings.UserToken);
+                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _core.Settings.UserToken);
             }
 
             using var response = await HttpClient.SendAsync(request);

@@ -161,11 +161,11 @@ public sealed class SelectFenmetixProjectDialog : Dialog<DialogResult>
             {
                 // For macOS WebKit, read the Preferences property via reflection
                 dynamic webViewType = controlObject.GetType();
-                dynamic settings = webViewType.GetProperty("Preferences");
-                if (settings != null)
+                dynamic preferencesProperty = webViewType.GetProperty("Preferences");
+                if (preferencesProperty != null)
                 {
-                    dynamic prefsType = settings.GetValue(controlObject);
-                    prefsType.DeveloperExtrasEnabled = true;
+                    dynamic preferences = preferencesProperty.GetValue(controlObject);
+                    preferences.DeveloperExtrasEnabled = true;
                 }
                 controlObject.Inspectable = true;
                 ConsoleLog.Debug("Mac devtools enabled");
