@@ -26,14 +26,14 @@ public class FenmetixPlugin : PlugIn
             // Telemetry must never block plugin load.
         }
 
-        Panels.RegisterPanel((PlugIn)this, typeof(UI.FenmetixPanel), "Fenmetix", typeof(FenmetixPlugin).Assembly,
+        Panels.RegisterPanel(this, typeof(UI.FenmetixPanel), "Fenmetix", typeof(FenmetixPlugin).Assembly,
             "ZenriLio.EmbeddedResources.fenmetix-icon.png", PanelType.PerDoc);
         Core.Data.ElementAssociationGuard.Enable();
 
         // Dock an instance of the panel alongside the default Properties/Layers
         // panels on first launch. Deferred until Rhino is running so the
         // Properties panel guid and dock bar are valid.
-        if (!Settings.GetBool("PanelPinnedOnce", false))
+        if (!Settings.GetBool(Core.FenmetixSettings.PanelPinnedOnceKey, false))
         {
             Rhino.RhinoApp.Initialized += OnRhinoInitialized;
         }
@@ -45,7 +45,7 @@ public class FenmetixPlugin : PlugIn
     {
         Rhino.RhinoApp.Initialized -= OnRhinoInitialized;
 
-        if (Settings.GetBool("PanelPinnedOnce", false))
+        if (Settings.GetBool(Core.FenmetixSettings.PanelPinnedOnceKey, false))
         {
             return;
         }
@@ -56,7 +56,7 @@ public class FenmetixPlugin : PlugIn
             Panels.OpenPanel(propertiesPanelId, UI.FenmetixPanel.PanelId, true);
         }
 
-        Settings.SetBool("PanelPinnedOnce", true);
+        Settings.SetBool(Core.FenmetixSettings.PanelPinnedOnceKey, true);
     }
 
     protected override void OnShutdown()

@@ -48,7 +48,7 @@ internal static class FenmetixElementUpdateHelper
             ConsoleLog.Info($"- {element.Key}{label}");
         }
 
-        var input = (string?)null;
+        string? input = null;
         if (
             Rhino.Input.RhinoGet.GetString(
                 "Enter element id",

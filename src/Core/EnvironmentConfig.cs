@@ -42,10 +42,9 @@ namespace ZenriLio.Core
         {
             get
             {
-                var version = typeof(EnvironmentConfig).Assembly
+                return typeof(EnvironmentConfig).Assembly
                     .GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion
                     ?? "unknown";
-                return version;
             }
         }
 
@@ -53,11 +52,7 @@ namespace ZenriLio.Core
         {
             get
             {
-                string baseUrl;
-
-                baseUrl = System.Environment.GetEnvironmentVariable("ZENRILIO_WEBVIEW_BASE_URL") ?? "https://app.example";
-
-                return baseUrl;
+                return System.Environment.GetEnvironmentVariable("ZENRILIO_WEBVIEW_BASE_URL") ?? "https://app.example";
             }
         }
 
@@ -65,11 +60,7 @@ namespace ZenriLio.Core
         {
             get
             {
-                string baseUrl;
-
-                baseUrl = System.Environment.GetEnvironmentVariable("ZENRILIO_API_BASE_URL") ?? "https://app-server.example";
-
-                return baseUrl;
+                return System.Environment.GetEnvironmentVariable("ZENRILIO_API_BASE_URL") ?? "https://app-server.example";
             }
         }
         /// <summary>

@@ -30,9 +30,7 @@ public static class MeshDataEncoder
   /// </summary>
   private static bool WouldOverflowHeader(long vertexDataCount, long indexCount)
   {
-    const long uint32Max = 4_294_967_295;
-
-    return vertexDataCount > uint32Max || indexCount > uint32Max;
+    return vertexDataCount > uint.MaxValue || indexCount > uint.MaxValue;
   }
 
   /// <summary>

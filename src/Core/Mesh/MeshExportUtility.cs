@@ -23,9 +23,9 @@ namespace ZenriLio.Core.Mesh
             var objects = objRefs
                 .Select(objRef => objRef.Object())
                 .Where(obj => obj != null)
-                .ToList()!;
+                .ToList();
 
-            return ExportAsDatCore(doc, objects!, scaleFactor, progress);
+            return ExportAsDatCore(doc, objects, scaleFactor, progress);
         }
 
         public static string ExportAsGlb(

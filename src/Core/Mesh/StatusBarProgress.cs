@@ -33,8 +33,7 @@ internal sealed class StatusBarProgress : IProgress<int>, IDisposable
         {
             return;
         }
-        var processed = ++_processed;
-        StatusBar.UpdateProgressMeter(processed, true);
+        StatusBar.UpdateProgressMeter(++_processed, true);
         Application.Instance.RunIteration();
     }
 }
